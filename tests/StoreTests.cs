@@ -30,7 +30,7 @@ namespace Tests
         [Fact]
         public async Task DocumentUpdate_IsRefusedWhenTheTimestampMovedOrTheDocumentIsGone()
         {
-            var documents = (await Storage.CreateAsync()).Resolve<DocumentDatabase>();
+            var documents = (await TestHost.CreateAsync()).Resolve<DocumentDatabase>();
             documents.Configure(DocumentConfiguration.Create<Note>()
                 .SetComputedTimestamp(n => n.Timestamp, t => RandomSequence.Parse(t).Next().Format())
                 .DoNotSerialize(n => n.Timestamp)
@@ -51,7 +51,7 @@ namespace Tests
 
         private static async Task<(IContainer, TimelineService, TimelineLockService)> CreateReplicaAsync(string key, int publicChanges, int privateChanges)
         {
-            var container = await Storage.CreateAsync();
+            var container = await TestHost.CreateAsync();
             var service = container.Resolve<TimelineService>();
             var locks = container.Resolve<TimelineLockService>();
             await service.CreateTimelineAsync(new CreateTimeline(key, "name", "env", ChangeLogSchemas.Tag.Id, null), None);

@@ -1,14 +1,20 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Autofac;
+using ManicTime.Client.Synchronization;
+using Newtonsoft.Json;
+using Shared.Storage.DatabaseInitialization.Sql;
 using Xunit;
+using StandInServer = TimelineServer.TimelineServer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
-    /// <summary>
-    /// A fresh folder under the temp directory for one test.
-    /// </summary>
     public static class TempDir
     {
         public static string Create()
@@ -18,40 +24,41 @@ namespace Tests
             return path;
         }
     }
-}
-
-namespace Tests
-{
-    using System.Threading;
-    using System.Threading.Tasks;
-    using Autofac;
-    using Shared.Storage;
-    using Shared.Storage.Databases.Sql;
-    using Shared.Storage.DatabaseInitialization.Sql;
-    using Shared.Storage.DocumentDb;
-    using Shared.Storage.Sequences;
-    using Shared.Storage.SQLite;
-    using Shared.Storage.Timelines;
 
     /// <summary>
-    /// A container with the stores on a new SQLite file, brought to the newest schema.
+    /// The host's container on a settings file in a new folder, its database brought up to date.
     /// </summary>
-    public static class Storage
+    public static class TestHost
     {
-        public static async Task<IContainer> CreateAsync()
+        public static string WriteSettings(string directory, params SettingsServerTimeline[] timelines)
         {
-            var connectionString = SQLiteHelper.CreateConnectionString(Path.Combine(TempDir.Create(), "client.db"));
-            var builder = new ContainerBuilder();
-            builder.RegisterSQLiteStorage();
-            builder.RegisterDatabaseUpdater(c => connectionString, "Core", StorageSchema.All);
-            builder.Register(c => ((ISqlDatabaseProvider)c.Resolve<SQLiteDatabaseProvider>()).GetDatabase(connectionString)).As<ISqlDatabase>();
-            builder.RegisterType<SQLiteSequence>().As<ISqlSequence>();
-            builder.RegisterType<DocumentDatabase>();
-            builder.RegisterType<TimelineService>().AsSelf().As<ITimelineService>().As<Shared.Storage.Timelines.Caching.ITimelineCache>().SingleInstance();
-            builder.RegisterType<TimelineLockService>().SingleInstance();
-            var container = builder.Build();
+            var path = Path.Combine(directory, "settings.json");
+            File.WriteAllText(path, JsonConvert.SerializeObject(new { DataDir = "data", ServerTimelines = timelines }));
+            return path;
+        }
+
+        public static async Task<IContainer> CreateAsync(params SettingsServerTimeline[] timelines)
+        {
+            var container = Host.Program.BuildContainer(new GlobalAppSettings(WriteSettings(TempDir.Create(), timelines)));
             await container.Resolve<SqlDatabaseUpdater>().StartAsync(CancellationToken.None);
             return container;
+        }
+    }
+
+    public static class StandIn
+    {
+        /// <summary>
+        /// Starts the server stand-in in-process on a free port.
+        /// </summary>
+        public static StandInServer Start(string serverVersion = "4.0", string user = null, string password = null, string auth = "bearer")
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new StandInServer(serverVersion, user, password, auth);
+            server.Start(port);
+            return server;
         }
     }
 }

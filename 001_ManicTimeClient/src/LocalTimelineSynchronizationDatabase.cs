@@ -4,13 +4,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.DeviceInformation;
-using Oblatix.ManicTime.Shared.ObjectId;
 using Oblatix.ManicTime.Shared.SystemInformation;
+using ManicTime.Client.Synchronization;
 using ManicTime.Storage;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Shared.Storage.Timelines.Diagnostics;
 
 namespace ManicTime.Client
 {
@@ -55,7 +54,7 @@ namespace ManicTime.Client
 				if (lastMasterChangeSequence.HasValue)
 				{
 					var properties = new TimelinePropertyUpdates();
-					properties.SetLastMasterChangeSequence(lastMasterChangeSequence);
+					properties.UpdateLastMasterChangeSequence(lastMasterChangeSequence);
 					await @lock.UpdateTimelinePropertiesAsync(properties, cancellationToken).ConfigureAwait(false);
 				}
 				

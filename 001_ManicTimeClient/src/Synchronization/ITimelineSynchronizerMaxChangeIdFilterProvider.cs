@@ -1,4 +1,4 @@
-using ManicTime.Shared.Storage.Timelines.ChangeLogs.Schema;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using ManicTime.Storage;
 
 namespace ManicTime.Client.Synchronization
@@ -10,7 +10,7 @@ namespace ManicTime.Client.Synchronization
         /// synchronization after it.
         /// </summary>
         RandomSequence GetMaxChangeId(
-            ManicTime.Shared.Storage.Timelines.ChangeLogs.Change[] changes,
+            Shared.Storage.Timelines.ChangeLogs.Change[] changes,
             out bool stop);
     }
 }

@@ -4,12 +4,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ManicTime.Client.ServerCommunication;
-using ManicTime.Client.ServerCommunication.Json;
 using ManicTime.Client.ServerCommunication.V3.Resources;
 using ManicTime.Storage;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using PostChangesResource = Shared.Storage.ServerApi.PostChangesResource;
 
 namespace ManicTime.Client.Synchronization
 {
@@ -34,31 +32,29 @@ namespace ManicTime.Client.Synchronization
 
         public async Task<TimelineSynchronizationState> CreateTimelineMasterAsync(string timelineKey, string name, ChangeLogSchemaType schemaType, bool overwriteIfExists, CancellationToken cancellationToken)
         {
-            // The schema resource is built with its second flag false, and the overwrite choice
-            // goes to the server with the create request.
-            var v3ChangeSchema = new V3ChangeSchemaResource(schemaType, false);
-            var createTimelineResources = new CreateTimelineResource(timelineKey, name, v3ChangeSchema, overwriteIfExists);
+            // The overwrite choice goes to the server as the republish flag of the publish request.
+            var v3ChangeSchema = V3TimelineSchemaResource.Create(schemaType);
 
             return CreateTimelineSynchronizationState(
-                await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders)
-                    .PostJsonAsync<TimelineResource>("manictime/v3/timelines", createTimelineResources, cancellationToken)
-                    .ConfigureAwait(false));
+                (await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders)
+                    .PublishTimelineAsync(timelineKey, name, v3ChangeSchema, overwriteIfExists, cancellationToken)
+                    .ConfigureAwait(false)).Resource);
         }
 
         public async Task<TimelineSynchronizationState> GetTimelineStateAsync(string timelineKey, CancellationToken cancellationToken)
         {
-            return CreateTimelineSynchronizationState(
-                await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders)
-                    .GetJsonAsync<TimelineResource>("manictime/v3/timelines/" + Uri.EscapeDataString(timelineKey), cancellationToken)
-                    .ConfigureAwait(false));
+            // A timeline the server does not have gives a null state.
+            var timeline = (await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders)
+                    .GetTimelineAsync(timelineKey, cancellationToken)
+                    .ConfigureAwait(false)).Resource;
+            return timeline != null ? CreateTimelineSynchronizationState(timeline) : null;
         }
 
         public async Task<TimelineSynchronizationState> GetServerTimelineStateAsync(string schemaName, CancellationToken cancellationToken)
         {
-            // Asks for int.MaxValue timelines so that a single request returns the whole list
-            // rather than one page.
-            var timelines = await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders).GetJsonAsync<TimelinesResource>(
-                   "manictime/v3/timelines?count=" + int.MaxValue, cancellationToken).ConfigureAwait(false);
+            // Asks for every timeline with the schema in a single request.
+            var timelines = await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders).GetTimelinesAsync(
+                   null, false, null, schemaName, cancellationToken).ConfigureAwait(false);
 
             // Keeps only timelines homed on this server's own environment, with the wanted schema,
             // that offer an addchanges link. Of these the earliest created wins, so repeated calls
@@ -74,30 +70,35 @@ namespace ManicTime.Client.Synchronization
             // Changes are paged by the last id already held. With afterChangeId A and
             // maxChangeCount 100, at most the next 100 changes after A come back.
             var tl = (await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials,
-                _defaultRequestHeaders).GetJsonAsync<TimelineResource>(
-                "manictime/v3/timelines/" + Uri.EscapeDataString(timelineKey) + "?includeChanges=true&afterChangeId=" + afterChangeId.Format() + "&maxChangeCount=" + maxChangeCount, cancellationToken).ConfigureAwait(false)).Resource;
+                _defaultRequestHeaders).GetChangesAsync(
+                timelineKey, afterChangeId?.Format(), maxChangeCount, cancellationToken).ConfigureAwait(false)).Resource;
 
-            // The lock state travels with the changes so the caller can see whether another writer
-            // holds the timeline.
+            // The timeline's state travels with the changes, so the caller sees how far the
+            // server's log reaches.
             return new TimelineSynchroniationChanges(
-                tl.TimelineState.HasActiveLock,
-                tl.TimelineState.LockKey,
-                tl.Changes.Changes.Select((c) => {
+                CreateTimelineSynchronizationState(tl),
+                tl.Changes.Select((c) => {
                     return c.CreateChange();
                 }).ToArray());
         }
 
         /// <summary>
-        /// expectedLastChangeId is not sent; only the lock key guards the append.
+        /// The server appends the changes only if its log still ends at expectedLastChangeId; it
+        /// takes no lock key.
         /// </summary>
         public async Task<TimelineSynchronizationState> AddPublicChangesAsync(string timelineKey, ChangeLogSchemaType schemaType, RandomSequence expectedLastChangeId, Change[] changes, string publicChangeLogLockKey, CancellationToken cancellationToken)
         {
-            var changesRequestResource = new V3ChangesPostRequestResource(V3ChangesPostRequestType.FEED, changes);
+            var changesRequestResource = new V3ChangesPostRequestResource
+            {
+                Schema = V3TimelineSchemaResource.Create(schemaType),
+                ExpectedLastChangeId = expectedLastChangeId?.Format(),
+                Changes = changes.Select(V3ChangeResource.Create).ToArray()
+            };
 
             return CreateTimelineSynchronizationState(
-                await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders)
-                    .PostJsonAsync<TimelineResource>("manictime/v3/timelines/" + Uri.EscapeDataString(timelineKey) + "/addChanges?lockKey=" + Uri.EscapeDataString(publicChangeLogLockKey), changesRequestResource, cancellationToken)
-                    .ConfigureAwait(false));
+                (await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials, _defaultRequestHeaders)
+                    .SendChangesAsync(timelineKey, changesRequestResource, cancellationToken)
+                    .ConfigureAwait(false)).Resource);
         }
 
         public Task UnlockPublicIfLockedAsync(string timelineKey, string lockKey, CancellationToken cancellationToken)

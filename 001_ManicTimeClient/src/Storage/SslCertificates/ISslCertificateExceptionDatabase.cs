@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.SslCertificates;
 
 namespace ManicTime.Client.Storage.SslCertificates
 {

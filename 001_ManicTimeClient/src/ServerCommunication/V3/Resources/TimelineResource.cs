@@ -37,6 +37,8 @@ namespace ManicTime.Client.ServerCommunication.V3.Resources
 
         public string Timestamp { get; set; }
 
+        public System.DateTimeOffset? CreatedAt { get; set; }
+
         /// <summary>
         /// Nullable so it is left out of the JSON when not set.
         /// </summary>
