@@ -37,9 +37,11 @@ namespace Tests
             return path;
         }
 
-        public static async Task<IContainer> CreateAsync(params SettingsServerTimeline[] timelines)
+        public static Task<IContainer> CreateAsync(params SettingsServerTimeline[] timelines) => CreateInAsync(TempDir.Create(), timelines);
+
+        public static async Task<IContainer> CreateInAsync(string directory, params SettingsServerTimeline[] timelines)
         {
-            var container = Host.Program.BuildContainer(new GlobalAppSettings(WriteSettings(TempDir.Create(), timelines)));
+            var container = Host.Program.BuildContainer(new GlobalAppSettings(WriteSettings(directory, timelines)));
             await container.Resolve<SqlDatabaseUpdater>().StartAsync(CancellationToken.None);
             return container;
         }
@@ -52,13 +54,28 @@ namespace Tests
         /// </summary>
         public static StandInServer Start(string serverVersion = "4.0", string user = null, string password = null, string auth = "bearer")
         {
+            var server = new StandInServer(serverVersion, user, password, auth);
+            server.Start(FreePort());
+            return server;
+        }
+
+        public static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var server = new StandInServer(serverVersion, user, password, auth);
-            server.Start(port);
-            return server;
+            return port;
+        }
+
+        /// <summary>
+        /// Waits up to 30 seconds for the condition.
+        /// </summary>
+        public static async Task WaitUntilAsync(Func<bool> condition)
+        {
+            for (var i = 0; i < 600 && !condition(); i++)
+                await Task.Delay(50);
+            Assert.True(condition());
         }
     }
 }

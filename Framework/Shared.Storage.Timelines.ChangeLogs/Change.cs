@@ -79,7 +79,9 @@ namespace Shared.Storage.Timelines.ChangeLogs.Schema
     {
         public static readonly ChangeLogSchema Tag = new ChangeLogSchema(1, new ChangeLogSchemaType(null, "Tags", new Version(1, 0)));
 
-        public static readonly ChangeLogSchema[] All = { Tag };
+        public static readonly ChangeLogSchema Activity = new ChangeLogSchema(2, new ChangeLogSchemaType(null, "Activities", new Version(1, 0)));
+
+        public static readonly ChangeLogSchema[] All = { Tag, Activity };
 
         public static ChangeLogSchema Get(int id) => All.Single(s => s.Id == id);
     }
