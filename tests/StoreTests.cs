@@ -57,13 +57,7 @@ namespace Tests
             await service.CreateTimelineAsync(new CreateTimeline(key, "name", "env", ChangeLogSchemas.Tag.Id, null), None);
             using (var l = await locks.LockAndGetTimelineForUpdateAsync(key, TimeSpan.FromSeconds(1), None))
                 await l.AddPrivateChangesAsync(null, Enumerable.Range(1, publicChanges).Select(NewChange).ToArray(), None);
-            using (var transaction = await container.Resolve<ISqlDatabase>().StartTransactionAsync(None))
-            {
-                for (var i = 0; i < privateChanges; i++)
-                    transaction.ExecuteNonQuery("insert into TimelineChange(TimelineKey, IsPrivate, ChangeId, ChangeType, EntityId, CreatedUtcTime) values(@Key, 1, @Id, 'Insert', 1, '2026-01-01T00:00:00Z')",
-                        DbQueryParameter.Create("Key", key), DbQueryParameter.Create("Id", RandomSequence.Create(100 + i).Format()));
-                transaction.Commit();
-            }
+            await LocalChanges.InsertPrivateAsync(container, key, Enumerable.Range(100, privateChanges).ToArray());
             return (container, service, locks);
         }
 

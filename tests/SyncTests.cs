@@ -50,23 +50,10 @@ namespace Tests
             return changes.Select(c => c.ChangeId).ToArray();
         }
 
-        private static async Task AddLocalAsync(IContainer container, string key, Change[] changes, bool isPrivate = false)
+        private static async Task AddLocalAsync(IContainer container, string key, Change[] changes)
         {
-            var locks = container.Resolve<TimelineLockService>();
-            using (var l = await locks.LockAndGetTimelineForUpdateAsync(key, TimeSpan.FromSeconds(5), None))
-            {
-                if (!isPrivate)
-                    await l.AddPrivateChangesAsync(l.Timeline.PublicChangeLog.CommitedRange?.To, changes, None);
-            }
-            if (!isPrivate)
-                return;
-            using (var transaction = await container.Resolve<ISqlDatabase>().StartTransactionAsync(None))
-            {
-                foreach (var change in changes)
-                    transaction.ExecuteNonQuery("insert into TimelineChange(TimelineKey, IsPrivate, ChangeId, ChangeType, EntityId, CreatedUtcTime) values(@Key, 1, @Id, 'Insert', 1, '2026-01-01T00:00:00Z')",
-                        DbQueryParameter.Create("Key", key), DbQueryParameter.Create("Id", change.ChangeId.Format()));
-                transaction.Commit();
-            }
+            using (var l = await container.Resolve<TimelineLockService>().LockAndGetTimelineForUpdateAsync(key, TimeSpan.FromSeconds(5), None))
+                await l.AddPrivateChangesAsync(l.Timeline.PublicChangeLog.CommitedRange?.To, changes, None);
         }
 
         private static async Task<string[]> LocalChangeIdsAsync(IContainer container, string key) =>
@@ -121,7 +108,7 @@ namespace Tests
                 Assert.Equal(sent, await LocalChangeIdsAsync(container, key));
                 Assert.Equal("5", (await container.Resolve<ITimelineService>().GetTimelineAsync(key, None)).Properties[TimelineProperty.LastMasterChangeSequence].Value);
 
-                await AddLocalAsync(container, key, Changes(40, 41), isPrivate: true);
+                await LocalChanges.InsertPrivateAsync(container, key, 40, 41);
                 await SyncAsync(container, setting, 10);
                 var published = await RemoteChangeIdsAsync(client, key);
                 Assert.Equal(new[] { 6, 7 }, published.Skip(5).Select(id => RandomSequence.Parse(id).Sequence));
@@ -196,7 +183,7 @@ namespace Tests
             var environmentId = container.Resolve<IDeviceInfoReader>().GetDeviceInfo().EnvironmentId;
             await service.CreateTimelineAsync(new CreateTimeline("uncovered", "Replica", environmentId, ChangeLogSchemas.Activity.Id, null), None);
             await AddLocalAsync(container, "uncovered", Changes(1, 1));
-            await AddLocalAsync(container, "uncovered", Changes(7, 7), isPrivate: true);
+            await LocalChanges.InsertPrivateAsync(container, "uncovered", 7);
             await service.CreateTimelineAsync(new CreateTimeline("covered", "Master", environmentId, ChangeLogSchemas.Tag.Id, null), None);
             using (var l = await container.Resolve<TimelineLockService>().AquireLockAsync("covered", None))
                 await service.CreateTimelineMasterAsync(l);

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using Autofac;
 using ManicTime.Client.Synchronization;
 using Newtonsoft.Json;
+using Shared.Storage.Databases;
+using Shared.Storage.Databases.Sql;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Xunit;
 using StandInServer = TimelineServer.TimelineServer;
@@ -44,6 +46,23 @@ namespace Tests
             var container = Host.Program.BuildContainer(new GlobalAppSettings(WriteSettings(directory, timelines)));
             await container.Resolve<SqlDatabaseUpdater>().StartAsync(CancellationToken.None);
             return container;
+        }
+    }
+
+    public static class LocalChanges
+    {
+        /// <summary>
+        /// Writes private changes straight into a timeline's log, as nothing in the client does.
+        /// </summary>
+        public static async Task InsertPrivateAsync(IContainer container, string key, params int[] sequences)
+        {
+            using (var transaction = await container.Resolve<ISqlDatabase>().StartTransactionAsync(CancellationToken.None))
+            {
+                foreach (var sequence in sequences)
+                    transaction.ExecuteNonQuery("insert into TimelineChange(TimelineKey, IsPrivate, ChangeId, ChangeType, EntityId, CreatedUtcTime) values(@Key, 1, @Id, 'Insert', 1, '2026-01-01T00:00:00Z')",
+                        DbQueryParameter.Create("Key", key), DbQueryParameter.Create("Id", ManicTime.Storage.RandomSequence.Create(sequence).Format()));
+                transaction.Commit();
+            }
         }
     }
 

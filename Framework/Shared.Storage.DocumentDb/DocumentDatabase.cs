@@ -190,7 +190,7 @@ namespace Shared.Storage.DocumentDb
             var configuration = GetConfiguration<T>();
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var result = Write(transaction, configuration, document, GetOrCreateId(transaction, configuration, document), null, "insert");
+                var result = Write(transaction, configuration, document, GetOrCreateId(transaction, configuration, document), null, false);
                 transaction.Commit();
                 return result;
             }
@@ -212,7 +212,7 @@ namespace Shared.Storage.DocumentDb
                     : GetId(configuration, document);
                 if (id == null || GetStoredTimestamp(transaction, configuration, id) != timestamp)
                     throw new DBConcurrencyException(string.Format("Document {0} '{1}' was changed or deleted.", configuration.DocumentType, id ?? timestamp));
-                var result = Write(transaction, configuration, document, id, timestamp, "update");
+                var result = Write(transaction, configuration, document, id, timestamp, true);
                 transaction.Commit();
                 return result;
             }
@@ -226,7 +226,7 @@ namespace Shared.Storage.DocumentDb
                 foreach (var update in updates)
                 {
                     var id = GetOrCreateId(transaction, configuration, update.Document);
-                    Write(transaction, configuration, update.Document, id, GetStoredTimestamp(transaction, configuration, id), "insert or replace");
+                    Write(transaction, configuration, update.Document, id, GetStoredTimestamp(transaction, configuration, id), true);
                 }
                 transaction.Commit();
             }
@@ -276,7 +276,7 @@ namespace Shared.Storage.DocumentDb
                 DbQueryParameter.Create("Type", configuration.DocumentType), DbQueryParameter.Create("Id", id));
         }
 
-        private static T Write<T>(IDatabaseQueryable queryable, DocumentConfiguration<T> configuration, T document, string id, string previousTimestamp, string statement)
+        private static T Write<T>(IDatabaseQueryable queryable, DocumentConfiguration<T> configuration, T document, string id, string previousTimestamp, bool replace)
         {
             var metadata = new DocumentMetadata(id, configuration.ComputeNextTimestamp(previousTimestamp), DateTime.UtcNow);
             configuration.UpdatedUtcTimeProperty?.SetValue(document, metadata.UpdatedUtcTime);
@@ -292,10 +292,7 @@ namespace Shared.Storage.DocumentDb
                 DbQueryParameter.Create("UpdatedUtcTime", metadata.UpdatedUtcTime.ToString("o", CultureInfo.InvariantCulture)),
                 DbQueryParameter.Create("Data", json)
             };
-            if (statement == "update")
-                queryable.ExecuteNonQuery("update Document set Timestamp = @Timestamp, UpdatedUtcTime = @UpdatedUtcTime, Data = @Data where DocumentType = @Type and Id = @Id", parameters);
-            else
-                queryable.ExecuteNonQuery(statement + " into Document(DocumentType, Id, Timestamp, UpdatedUtcTime, Data) values(@Type, @Id, @Timestamp, @UpdatedUtcTime, @Data)", parameters);
+            queryable.ExecuteNonQuery((replace ? "insert or replace" : "insert") + " into Document(DocumentType, Id, Timestamp, UpdatedUtcTime, Data) values(@Type, @Id, @Timestamp, @UpdatedUtcTime, @Data)", parameters);
             return configuration.UpdateDocumentMetadata(JsonConvert.DeserializeObject<T>(json), metadata);
         }
 
