@@ -15,6 +15,7 @@ using ManicTime.Storage;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DeviceInformation;
+using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.Databases.Timelines;
@@ -198,17 +199,64 @@ namespace Tests
             var master = cache.Timelines.Single(t => t.TimelineKey == "uncovered");
             Assert.Null(master.PrivateChangeLog);
             Assert.Equal(2, master.PublicChangeLog.CommitedRange.To.Sequence);
+
+            // A covered master becomes a replica even when no timeline is due to become master.
+            await service.CreateTimelineAsync(new CreateTimeline("covered later", "Master", environmentId, ChangeLogSchemas.Tag.Id, null), None);
+            using (var l = await container.Resolve<TimelineLockService>().AquireLockAsync("covered later", None))
+                await service.CreateTimelineMasterAsync(l);
+            await container.Resolve<TimelineMasterAndReplicaChanger>().CheckTimelinesAsync(None);
+            Assert.NotNull(cache.Timelines.Single(t => t.TimelineKey == "covered later").PrivateChangeLog);
+        }
+
+        [Fact]
+        public async Task Host_GoesOnWhenAMasterAndReplicaCheckFails()
+        {
+            var directory = TempDir.Create();
+            var settingsPath = Path.Combine(directory, "settings.json");
+            Func<SettingsServerTimeline[], string> settings = timelines => new JObject
+            {
+                ["DataDir"] = "data",
+                ["Databases"] = new JObject { ["Core.SQLite"] = new JObject { ["connectionString"] = "Data Source=" + Path.Combine(directory, "client.db") + ";Default Timeout=1" } },
+                ["ServerTimelines"] = JArray.FromObject(timelines)
+            }.ToString();
+            File.WriteAllText(settingsPath, settings(new SettingsServerTimeline[0]));
+            var container = Host.Program.BuildContainer(new GlobalAppSettings(settingsPath));
+            await container.Resolve<SqlDatabaseUpdater>().StartAsync(None);
+            var environmentId = container.Resolve<IDeviceInfoReader>().GetDeviceInfo().EnvironmentId;
+            await container.Resolve<ITimelineService>().CreateTimelineAsync(new CreateTimeline("uncovered", "Replica", environmentId, ChangeLogSchemas.Activity.Id, null), None);
+
+            using (var process = StartHost(settingsPath))
+            {
+                Assert.StartsWith("Started", process.StandardOutput.ReadLine());
+                // Another writer holds the database while a settings update makes the host check its timelines.
+                using (var transaction = await container.Resolve<ISqlDatabase>().StartTransactionAsync(None))
+                {
+                    transaction.ExecuteNonQuery("update Timeline set Name = Name");
+                    File.WriteAllText(settingsPath, settings(new[] { Setting("http://127.0.0.1:" + StandIn.FreePort(), TimelineHome.Device) }));
+                    var failure = Task.Run(() => { string line; while ((line = process.StandardError.ReadLine()) != null && !line.Contains("locked")) { } return line; });
+                    Assert.True(failure.Wait(30000));
+                    Assert.NotNull(failure.Result);
+                }
+                process.StandardInput.Close();
+                Assert.True(process.WaitForExit(30000));
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        private static Process StartHost(string settingsPath)
+        {
+            return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe") + "\" \"" + settingsPath + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
         }
 
         private static string RunHost(string settingsPath)
         {
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe") + "\" \"" + settingsPath + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            using (var process = Process.Start(start))
+            using (var process = StartHost(settingsPath))
             {
                 var output = new System.Text.StringBuilder();
                 string line;

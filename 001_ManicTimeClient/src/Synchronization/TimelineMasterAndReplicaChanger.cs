@@ -8,6 +8,7 @@ using ManicTime.Client.Storage.Synchronization;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.DeviceInformation;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Services;
 using ManicTime.Storage;
 using Shared.Storage.Timelines;
@@ -49,27 +50,26 @@ namespace ManicTime.Client.Synchronization
                 var deviceEnvironmentId = _deviceInfoReader.GetDeviceInfo().EnvironmentId;
                 var serverTimelines = _appSettings.Current.SettingsServerTimelines;
 
-                // At most one timeline is changed per call; later checks deal with the rest.
+                // At most one timeline is changed each way per call; later checks deal with the rest.
                 var changeToMasterTimeline = _timelineCache.Timelines
                     .FirstOrDefault(t => ShouldChangeToMaster(t, deviceEnvironmentId, serverTimelines));
 
+                // The replica candidate is looked for whether or not a master change is due.
+                var changeToReplicaTimeline = _timelineCache.Timelines
+                    .FirstOrDefault(t => ShouldChangeToReplica(t, deviceEnvironmentId, serverTimelines));
+
                 if (changeToMasterTimeline != null)
                 {
-                    // The replica candidate is only looked for when a master change is due, so a
-                    // lone replica candidate waits until some timeline needs to become master.
-                    var changeToReplicaTimeline = _timelineCache.Timelines
-                        .FirstOrDefault(t => ShouldChangeToReplica(t, deviceEnvironmentId, serverTimelines));
-
                     // The timeline lock is held only while converting to master and is released
                     // before the replica change.
                     using (var lockResult = await _timelineLockService.AquireLockAsync(changeToMasterTimeline.TimelineKey, cancellationToken).ConfigureAwait(false))
                     {
                         await _timelineService.CreateTimelineMasterAsync(lockResult).ConfigureAwait(false);
                     }
-
-                    if (changeToReplicaTimeline != null)
-                        await _timelineService.CreateTimelineReplicaAsync(changeToReplicaTimeline.TimelineKey, false).ConfigureAwait(false);
                 }
+
+                if (changeToReplicaTimeline != null)
+                    await _timelineService.CreateTimelineReplicaAsync(changeToReplicaTimeline.TimelineKey, false).ConfigureAwait(false);
             }
         }
 
@@ -148,8 +148,8 @@ namespace ManicTime.Client.Synchronization
         }
 
         /// <summary>
-        /// async void because it is called from event handlers; an exception thrown by the check is
-        /// not caught here.
+        /// async void because it is called from event handlers, so an exception thrown by the check
+        /// is caught and logged here.
         /// </summary>
         private async void CheckTimelines()
         {
@@ -159,6 +159,10 @@ namespace ManicTime.Client.Synchronization
                 Interlocked.Increment(ref _checkCount);
 
                 await _changer.CheckTimelinesAsync(_cancellationTokenSource.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.WriteError(ex);
             }
             finally
             {
