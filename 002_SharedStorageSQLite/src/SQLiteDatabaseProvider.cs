@@ -58,7 +58,15 @@ namespace Shared.Storage.SQLite
                 Task.Run(() =>
                 {
                     IDbConnection dbConnection = _databaseProvider.CreateConnection(connectionString);
-                    dbConnection.Open();
+                    try
+                    {
+                        dbConnection.Open();
+                    }
+                    catch
+                    {
+                        dbConnection.Dispose();
+                        throw;
+                    }
                     return dbConnection;
                 }, ct),
                 c => c.Dispose());

@@ -44,7 +44,15 @@ namespace Oblatix.ManicTime.Shared.Database
                     }
                 }
                 var newConnection = _createConnection();
-                newConnection.Open();
+                try
+                {
+                    newConnection.Open();
+                }
+                catch
+                {
+                    newConnection.Dispose();
+                    throw;
+                }
                 return newConnection;
             }
             catch
