@@ -40,10 +40,10 @@ namespace Shared.Storage.SQLite
 
         public async Task<DatabaseConnection> OpenConnectionAsync(CancellationToken cancellationToken)
         {
-            var conneciton = await _openConnectionAsync(cancellationToken).ConfigureAwait(false);
+            var connection = await _openConnectionAsync(cancellationToken).ConfigureAwait(false);
             // The connection is handed back through _releaseConnection when the wrapper is done
             // with it.
-            return new DatabaseConnection(this, conneciton, DbTypeMap.GetDbType, _releaseConnection);
+            return new DatabaseConnection(this, connection, DbTypeMap.GetDbType, _releaseConnection);
         }
 
         public async Task<SQLiteDatabaseTransaction> StartTransactionAsync(CancellationToken cancellationToken)

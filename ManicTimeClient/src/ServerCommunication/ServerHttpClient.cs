@@ -73,16 +73,12 @@ namespace ManicTime.Client.ServerCommunication
         public Task<ServerHttpResponse> DeleteTimelineAsync(string timelineKey, CancellationToken cancellationToken)
             => _apiV3.DeleteTimelineAsync(timelineKey, cancellationToken);
 
-        /// <summary>
-        /// Passes through to PublishTimeline, which despite its name returns a task like the other
-        /// calls.
-        /// </summary>
         public Task<ServerHttpResponse<TimelineResource>> PublishTimelineAsync(string timelineKey,
                                                                                string name,
                                                                                V3TimelineSchemaResource schema,
                                                                                bool republish,
                                                                                CancellationToken cancellationToken)
-            => _apiV3.PublishTimeline(timelineKey, name, schema, republish, cancellationToken);
+            => _apiV3.PublishTimelineAsync(timelineKey, name, schema, republish, cancellationToken);
 
         /// <summary>
         /// Pages changes after afterChangeId; a null maxChangeCount leaves the page size up to the

@@ -69,15 +69,15 @@ namespace ManicTime.Client.Synchronization
         {
             // Changes are paged by the last id already held. With afterChangeId A and
             // maxChangeCount 100, at most the next 100 changes after A come back.
-            var tl = (await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials,
+            var timeline = (await _serverHttpClientFactory.CreateHttpClient(_serverUrl, _credentials,
                 _defaultRequestHeaders).GetChangesAsync(
                 timelineKey, afterChangeId?.Format(), maxChangeCount, cancellationToken).ConfigureAwait(false)).Resource;
 
             // The timeline's state travels with the changes, so the caller sees how far the
             // server's log reaches.
             return new TimelineSynchroniationChanges(
-                CreateTimelineSynchronizationState(tl),
-                tl.Changes.Select((c) => {
+                CreateTimelineSynchronizationState(timeline),
+                timeline.Changes.Select((c) => {
                     return c.CreateChange();
                 }).ToArray());
         }

@@ -184,7 +184,7 @@ namespace ManicTime.Client.ServerCommunication.V3
             return response;
         }
 
-        public async Task<ServerHttpResponse<TimelineResource>> PublishTimeline(string timelineKey, string name, V3TimelineSchemaResource schema, bool republish, CancellationToken cancellationToken)
+        public async Task<ServerHttpResponse<TimelineResource>> PublishTimelineAsync(string timelineKey, string name, V3TimelineSchemaResource schema, bool republish, CancellationToken cancellationToken)
         {
             var homeResponse = await GetHomeAsync(cancellationToken).ConfigureAwait(false);
             var url = homeResponse.Resource.Links.Url("manictime/timelines");

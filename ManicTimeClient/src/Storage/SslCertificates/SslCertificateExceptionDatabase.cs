@@ -36,8 +36,8 @@ namespace ManicTime.Client.Storage.SslCertificates
 		{
 			// Loading a single id yields zero or one document, so SingleOrDefault returns null for
 			// an unknown thumbprint.
-			var ctd = (await _documentDatabase.LoadAsync<SslCertificateExceptionDto, string>(new[] { certificateThumbprint }, cancellationToken).ConfigureAwait(false));
-			return ctd.Select(c => c.CreateSslCertificateException()).SingleOrDefault();
+			var dtos = await _documentDatabase.LoadAsync<SslCertificateExceptionDto, string>(new[] { certificateThumbprint }, cancellationToken).ConfigureAwait(false);
+			return dtos.Select(c => c.CreateSslCertificateException()).SingleOrDefault();
 		}
 
 		public async System.Threading.Tasks.Task<SslCertificateException> SaveAsync(SslCertificateException sslCertificateException, System.Threading.CancellationToken cancellationToken)

@@ -45,17 +45,17 @@ namespace ManicTime.Client.Storage.Synchronization
         {
             // Single throws when no schema, or more than one, matches the configured schema name,
             // so a misconfigured server timeline stops initialization here.
-            var timelineType = ChangeLogSchemas.All
+            var timelineSchema = ChangeLogSchemas.All
                 .Single(s => s.Type.Name == _settingsServerTimeline.SchemaName);
 
-            var remoteState = await remote.GetServerTimelineStateAsync(timelineType.Type.Name, cancellationToken)
+            var remoteState = await remote.GetServerTimelineStateAsync(timelineSchema.Type.Name, cancellationToken)
                 .ConfigureAwait(false);
 
             // No server state yet for this schema, so the server copy is created as a new master
             // before any local replica can be tied to it.
             if (remoteState == null)
             {
-                remoteState = await remote.CreateTimelineMasterAsync(null, null, timelineType.Type, false, cancellationToken)
+                remoteState = await remote.CreateTimelineMasterAsync(null, null, timelineSchema.Type, false, cancellationToken)
                     .ConfigureAwait(false);
             }
 
