@@ -59,7 +59,7 @@ namespace ManicTime.Client.Synchronization
             // Keeps only timelines homed on this server's own environment, with the wanted schema,
             // that offer an addchanges link. Of these the earliest created wins, so repeated calls
             // pick the same one.
-            var timeline = (timelines.Resource.Timelines as IEnumerable<TimelineResource>).Where(t => { return t.HomeEnvironment.EnvironmentId == timelines.ServerEnvironmentId && t.Schema.Name == schemaName && t.Links.Url("manictime/addchanges") != null; }).OrderBy(t => { return t.CreatedAt; }).FirstOrDefault();
+            var timeline = timelines.Resource.Timelines.Where(t => t.HomeEnvironment.EnvironmentId == timelines.ServerEnvironmentId && t.Schema.Name == schemaName && t.Links.Url("manictime/addchanges") != null).OrderBy(t => t.CreatedAt).FirstOrDefault();
 
             // Returns null when nothing matches; callers must handle that case.
             return timeline != null ? CreateTimelineSynchronizationState(timeline) : null;
@@ -77,9 +77,7 @@ namespace ManicTime.Client.Synchronization
             // server's log reaches.
             return new TimelineSynchroniationChanges(
                 CreateTimelineSynchronizationState(timeline),
-                timeline.Changes.Select((c) => {
-                    return c.CreateChange();
-                }).ToArray());
+                timeline.Changes.Select(c => c.CreateChange()).ToArray());
         }
 
         /// <summary>

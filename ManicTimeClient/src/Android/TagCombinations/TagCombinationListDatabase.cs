@@ -63,7 +63,7 @@ namespace ManicTime.Client.Android.TagCombinations
 
             // The timestamp is not serialized; the document store computes it and writes it back
             // after each write. Each new one is the next RandomSequence after the stored one.
-            _documentDatabase.Configure(DocumentConfiguration.Create<TagCombinationListDto>().SetDocumentType("TagCombinationList").SetComputedTimestamp((c) => { return c.Timestamp; }, (t) => { return RandomSequence.Parse(t).Next().Format(); }).DoNotSerialize(c => c.Timestamp).SetUpdateDocumentMetadata((c, dm) => { c.Timestamp = dm.Timestamp; return c; }));
+            _documentDatabase.Configure(DocumentConfiguration.Create<TagCombinationListDto>().SetDocumentType("TagCombinationList").SetComputedTimestamp(c => c.Timestamp, t => RandomSequence.Parse(t).Next().Format()).DoNotSerialize(c => c.Timestamp).SetUpdateDocumentMetadata((c, dm) => { c.Timestamp = dm.Timestamp; return c; }));
         }
 
         public async Task<TagCombinationList> GetTagCombinationListAsync(CancellationToken cancellationToken)
