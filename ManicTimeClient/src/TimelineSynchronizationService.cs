@@ -50,9 +50,8 @@ namespace ManicTime.Client
                         cancellationToken).ConfigureAwait(false);
                     break;
                 }
-                catch (Exception x)
+                catch (Exception exception)
                 {
-                    var exception = x;
                     // The same states object is passed to every retry, so any changes the handler
                     // makes to it carry into the next attempt.
                     if (!await stateHandler.HandleSynchronizationExceptionAsync(

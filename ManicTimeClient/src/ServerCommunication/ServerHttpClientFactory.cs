@@ -36,14 +36,13 @@ namespace ManicTime.Client.ServerCommunication
                                         .ToArray();
             // Every client uses the same shared serializer settings, so JSON behaves the same on
             // all of them.
-            var httpClient = new ServerHttpClient(serverUrl,
-                                                  credentials,
-                                                  headers,
-                                                  ServerHttpSettings.SerializerSettings,
-                                                  _serverHttpRetryPolicy,
-                                                  _httpRequestSenderCache,
-                                                  _urlCache);
-            return httpClient;
+            return new ServerHttpClient(serverUrl,
+                                        credentials,
+                                        headers,
+                                        ServerHttpSettings.SerializerSettings,
+                                        _serverHttpRetryPolicy,
+                                        _httpRequestSenderCache,
+                                        _urlCache);
         }
     }
 }

@@ -74,11 +74,9 @@ namespace ManicTime.Client.ServerCommunication.V2
             {
                 TagCombinations = tagCombinations
             };
-            var postTagCombinationsListResponse = await _sender.SendAsync<TagCombinationListResource>(
+            return await _sender.SendAsync<TagCombinationListResource>(
                 CreateApiRequest(HttpMethod.Post, url, request), cancellationToken)
                 .ConfigureAwait(false);
-
-            return postTagCombinationsListResponse;
         }
 
         /// <summary>

@@ -150,8 +150,7 @@ namespace ManicTime.Client.ServerCommunication.V3
                 .WithQueryParameter("schemaName", schemaName)
                 .ToString();
             var request = CreateApiRequest(HttpMethod.Get, uri);
-            var response = await _sender.SendAsync<TimelinesResource>(request, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await _sender.SendAsync<TimelinesResource>(request, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -180,8 +179,7 @@ namespace ManicTime.Client.ServerCommunication.V3
             {
                 throw new InvalidOperationException(string.Format("Timeline {0} not found on server '{1}'.", timelineKey, _serverUrl));
             }
-            var response = await _sender.SendAsync(CreateApiRequest(HttpMethod.Delete, timeline.Resource.Links.Url("self")), cancellationToken).ConfigureAwait(false);
-            return response;
+            return await _sender.SendAsync(CreateApiRequest(HttpMethod.Delete, timeline.Resource.Links.Url("self")), cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<ServerHttpResponse<TimelineResource>> PublishTimelineAsync(string timelineKey, string name, V3TimelineSchemaResource schema, bool republish, CancellationToken cancellationToken)
@@ -242,7 +240,7 @@ namespace ManicTime.Client.ServerCommunication.V3
             if (timelineResponse.Resource == null) throw new InvalidOperationException("Timeline not found: " + timelineKey);
             changesUrl = timelineResponse.Resource.Links.Url("manictime/getchanges");
             if (changesUrl == null) throw new InvalidOperationException(string.Format("Timeline '{0}' does not contain get changes link.", timelineKey));
-            return await GetChangesFromUrlAsync(timelineResponse.Resource.Links.Url("manictime/getchanges"), afterChangeId, maxChangeCount, cancellationToken).ConfigureAwait(false);
+            return await GetChangesFromUrlAsync(changesUrl, afterChangeId, maxChangeCount, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -292,8 +290,7 @@ namespace ManicTime.Client.ServerCommunication.V3
             {
                 try
                 {
-                    var response = await _sender.SendAsync<TimelineResource>(CreateApiRequest(HttpMethod.Get, cachedUrl), cancellationToken).ConfigureAwait(false);
-                    return response;
+                    return await _sender.SendAsync<TimelineResource>(CreateApiRequest(HttpMethod.Get, cachedUrl), cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception x)
                 {
